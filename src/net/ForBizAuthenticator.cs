@@ -80,7 +80,7 @@ namespace com.gallavik.csbox.net
                     var o = JSON.parse(json) as Dictionary<String, Object>;
                     
                     //  エラーチェック
-                    Object errorCode = o["errorCode"];
+                    Object errorCode = o.GetValueOrDefault("errorCode");
                     // The cast assumes the parser returns errorCode as a boxed int; any other
                     // numeric type makes the unboxing throw InvalidCastException.
                     if(errorCode != null && (int)errorCode == -100) {
@@ -88,7 +88,7 @@ namespace com.gallavik.csbox.net
                     }
                     // Any non-empty server message fails the step with that message, even when
                     // errorCode is absent.
-                    String errorMessage = o["errorMessage"] as String;
+                    String errorMessage = o.GetValueOrDefault("errorMessage") as String;
                     if(!String.IsNullOrEmpty(errorMessage)) {
                         throw new BoxException(errorMessage);
                     }

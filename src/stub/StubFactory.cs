@@ -1,8 +1,5 @@
 using com.gallavik.csbox.box;
-using com.gallavik.csbox.options;
 using com.gallavik.csbox.ui;
-
-using com.gallavik.csbox.suppl.boxwin;
 
 namespace com.gallavik.csbox.stub
 {

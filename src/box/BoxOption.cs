@@ -1,0 +1,9 @@
+namespace com.gallavik.csbox.box
+{
+    enum BoxOption
+    {
+        Skip,
+        Overwrite,
+        Duplicate
+    }
+}

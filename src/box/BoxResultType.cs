@@ -1,0 +1,10 @@
+namespace com.gallavik.csbox.box
+{
+    enum BoxResultType
+    {
+        Created,
+        Overwrited,
+        Duplicated,
+        Skipped
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace com.gallavik.csbox.ui
+{
+    /// <summary>
+    /// One row of the list: a local file to upload (Uploadable, with its Path) or a remote file.
+    /// Each change is raised so that the columns follow changes made in code.
+    /// </summary>
+    class ListItem : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private bool uploadable;
+        private bool isChecked;
+        private string path;
+        private string name;
+        private long size;
+        private DateTime date;
+        private string message;
+
+        public bool Uploadable { get { return uploadable; } set { set(ref uploadable, value); } }
+        public bool Checked { get { return isChecked; } set { set(ref isChecked, value); } }
+        public string Path { get { return path; } set { set(ref path, value); } }
+        public string Name { get { return name; } set { set(ref name, value); } }
+        public long Size { get { return size; } set { set(ref size, value); } }
+        public DateTime Date { get { return date; } set { set(ref date, value); } }
+        public string Message { get { return message; } set { set(ref message, value); } }
+
+        private void set<T>(ref T field, T value, [CallerMemberName] string property = null)
+        {
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
+        }
+    }
+}
