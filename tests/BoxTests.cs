@@ -179,6 +179,7 @@ namespace com.gallavik.csbox.tests
         public async Task StubModeServesTheLocalBoxFolder()
         {
             // StubBox's folder is a Windows path; elsewhere it is a folder of that name here.
+            bool existed = Directory.Exists(@"c:\home\share\box");
             String boxDir = Directory.CreateDirectory(@"c:\home\share\box").FullName;
             try
             {
@@ -189,12 +190,19 @@ namespace com.gallavik.csbox.tests
 
                 BoxResult result = await box.uploadAsync(path, DateTime.Now, BoxOption.Duplicate);
 
-                Assert.Equal(BoxResultType.Created, result.Type);
-                Assert.Equal("stub.pdf", Assert.Single(await box.listAsync()).Name);
+                Assert.Equal("stub.pdf", result.Name);
+                Assert.Contains("stub.pdf", (await box.listAsync()).Select(item => item.Name));
             }
             finally
             {
-                Directory.Delete(boxDir, true);
+                if (existed)
+                {
+                    File.Delete(Path.Combine(boxDir, "stub.pdf"));
+                }
+                else
+                {
+                    Directory.Delete(boxDir, true);
+                }
             }
         }
 

@@ -20,15 +20,15 @@ namespace com.gallavik.csbox.ui
         private DateTime date;
         private string message;
 
-        public bool Uploadable { get { return uploadable; } set { set(ref uploadable, value); } }
-        public bool Checked { get { return isChecked; } set { set(ref isChecked, value); } }
-        public string Path { get { return path; } set { set(ref path, value); } }
-        public string Name { get { return name; } set { set(ref name, value); } }
-        public long Size { get { return size; } set { set(ref size, value); } }
-        public DateTime Date { get { return date; } set { set(ref date, value); } }
-        public string Message { get { return message; } set { set(ref message, value); } }
+        public bool Uploadable { get { return uploadable; } set { setField(ref uploadable, value); } }
+        public bool Checked { get { return isChecked; } set { setField(ref isChecked, value); } }
+        public string Path { get { return path; } set { setField(ref path, value); } }
+        public string Name { get { return name; } set { setField(ref name, value); } }
+        public long Size { get { return size; } set { setField(ref size, value); } }
+        public DateTime Date { get { return date; } set { setField(ref date, value); } }
+        public string Message { get { return message; } set { setField(ref message, value); } }
 
-        private void set<T>(ref T field, T value, [CallerMemberName] string property = null)
+        private void setField<T>(ref T field, T value, [CallerMemberName] string property = null)
         {
             field = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
