@@ -54,9 +54,7 @@ namespace com.gallavik.csbox.net
         private async Task prepare(String companyID) {
             //========== ルートサーバーにアクセスして、接続先を決める ==========
             var tgtUri = new Uri(rootServer);
-            // The company ID is appended to the query unescaped, so characters such as '&' or '#'
-            // in it would change the query.
-            var reqUri = new Uri(tgtUri, "/mpsroot/RequestServlet?coLoginId=" + companyID);
+            var reqUri = new Uri(tgtUri, "/mpsroot/RequestServlet?coLoginId=" + Uri.EscapeDataString(companyID));
             var req = new HttpRequestMessage();  
             req.Method = new HttpMethod("GET");
             req.RequestUri = reqUri;

@@ -44,7 +44,7 @@ namespace com.gallavik.csbox.stub
 					FileInfo info = new FileInfo (file);
 					ret.Add (new BoxItem {
 						Name = System.IO.Path.GetFileName (file),
-						Date = info.LastAccessTimeUtc,
+						Date = info.LastWriteTimeUtc,
 						Length = info.Length,
 					});
 				}

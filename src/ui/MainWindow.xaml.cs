@@ -464,9 +464,10 @@ namespace com.gallavik.csbox.ui
                 addLocalFiles(dlg.FileNames);
 
                 bool needSave = false;
-                if (!settings.OpenFileDialog_InitialDirectory.Equals(dlg.InitialDirectory))
+                string folder = System.IO.Path.GetDirectoryName(dlg.FileName);
+                if (!settings.OpenFileDialog_InitialDirectory.Equals(folder))
                 {
-                    settings.OpenFileDialog_InitialDirectory = dlg.InitialDirectory;
+                    settings.OpenFileDialog_InitialDirectory = folder;
                     needSave = true;
                 }
                 if (settings.OpenFileDialog_FilterIndex != dlg.FilterIndex)
@@ -574,7 +575,7 @@ namespace com.gallavik.csbox.ui
                         Path = file,
                         Name = System.IO.Path.GetFileName(file),
                         Size = info.Length,
-                        Date = info.LastAccessTime,
+                        Date = info.LastWriteTime,
                         Message = CSprop.Resources.uploadableMsg
                     };
                     items.Add(item);
@@ -582,7 +583,7 @@ namespace com.gallavik.csbox.ui
                 else
                 {
                     i.Size = info.Length;
-                    i.Date = info.LastAccessTime;
+                    i.Date = info.LastWriteTime;
                     i.Message = CSprop.Resources.uploadableMsg;
                     item = i;
                 }
