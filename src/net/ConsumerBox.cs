@@ -98,9 +98,7 @@ namespace com.gallavik.csbox.net
                 String content = await webDAV.propfind(1);
                 log.debug("content={0}", content);
 
-                List<BoxItem> list = this.listWithPropfindContent(content);
-
-                return list;
+                return this.listWithPropfindContent(content);
             }
             catch (WebException e)
             {
@@ -137,8 +135,7 @@ namespace com.gallavik.csbox.net
                 {
                     XElement xe = XElement.Load(xr);
                     XNamespace dav = "DAV:";
-                    var responses = xe.Descendants(dav + "response").Select(n => n);
-                    foreach (var response in responses)
+                    foreach (var response in xe.Descendants(dav + "response"))
                     {
                         var item = this.boxItemWithResponse(response);
                         if (item != null)
@@ -156,8 +153,7 @@ namespace com.gallavik.csbox.net
         {
             XNamespace dav = "DAV:";
 
-            var contents = response.Descendants(dav + "iscollection").Select(n => n);
-            XElement content = contents.FirstOrDefault();
+            XElement content = response.Descendants(dav + "iscollection").FirstOrDefault();
             // Any iscollection value other than 1 counts as a file; the folder's own entry and
             // subfolders are skipped. A response without iscollection, or with a non-numeric
             // value, throws here.
@@ -174,22 +170,18 @@ namespace com.gallavik.csbox.net
         {
             XNamespace dav = "DAV:";
 
-            var displaynames = response.Descendants(dav + "displayname").Select(n => n);
-            XElement displayname = displaynames.FirstOrDefault();
-            // Display names are stored encoded, so decoding yields the plain name callers use; the
-            // variable holds the decoded name despite its name.
-            String escapedName = Base64WebSafe.DecodeString(displayname.Value);
+            XElement displayname = response.Descendants(dav + "displayname").FirstOrDefault();
+            // Display names are stored encoded, so decoding yields the plain name callers use.
+            String name = Base64WebSafe.DecodeString(displayname.Value);
 
-            var lastmodifieds = response.Descendants(dav + "getlastmodified").Select(n => n);
-            XElement lastmodified = lastmodifieds.FirstOrDefault();
+            XElement lastmodified = response.Descendants(dav + "getlastmodified").FirstOrDefault();
             DateTime date = DateTime.Parse(lastmodified.Value);
 
-            var lengths = response.Descendants(dav + "getcontentlength").Select(n => n);
-            XElement length = lengths.FirstOrDefault();
+            XElement length = response.Descendants(dav + "getcontentlength").FirstOrDefault();
             long contentLength = long.Parse(length.Value);
 
             BoxItem item = new BoxItem();
-            item.Name = escapedName;
+            item.Name = name;
             item.Length = contentLength;
             // Dates are handed out in UTC so they compare directly with the UTC time written on
             // upload.
