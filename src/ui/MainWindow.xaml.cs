@@ -112,21 +112,21 @@ namespace com.gallavik.csbox.ui
             coLoginId = "";
             // Split always returns at least one element, so rootServerUrl is at least the whole
             // URL when there is no '?'.
-            string[] strArray = url.Split('?');
-            if (strArray.Length > 0)
+            string[] urlParts = url.Split('?');
+            if (urlParts.Length > 0)
             {
-                rootServerUrl = strArray[0];
+                rootServerUrl = urlParts[0];
             }
-            if (strArray.Length > 1)
+            if (urlParts.Length > 1)
             {
-                string[] strpaArray = strArray[1].Split('&');
-                foreach (string strpa in strpaArray)
+                string[] queryParams = urlParts[1].Split('&');
+                foreach (string queryParam in queryParams)
                 {
-                    string[] strEachArray = strpa.Split('=');
-                    if (strEachArray.Length == 2)
+                    string[] keyValue = queryParam.Split('=');
+                    if (keyValue.Length == 2)
                     {
-                        string key = strEachArray[0];
-                        string value = strEachArray[1];
+                        string key = keyValue[0];
+                        string value = keyValue[1];
                         if (key.Equals("cid"))
                         {
                             coLoginId = value;
@@ -176,12 +176,11 @@ namespace com.gallavik.csbox.ui
                 coLoginId = settings.Login_CompanyID;
             }
 
-            IBoxFactory f = factory;
             var dest = new BoxDestination();
             dest.rootServer = settings.RootServer;
             dest.cabinetServer = settings.CabinetServer;
             dest.onPremisesServer = rootServerUrl;
-            IBoxAuthenticator auth = f.createAuthenticator(dest);
+            IBoxAuthenticator auth = factory.createAuthenticator(dest);
             messageItem.Content = CSprop.Resources.loginMsg;
 
             var p = new BoxAuthParam();
